@@ -1,0 +1,59 @@
+// ZANG_Common's example: starts as the service, or as the per-user agent when its first argument is
+// --user, then runs the one job that its next argument names, on the arguments after that.
+using System;
+using System.Configuration;
+using System.Linq;
+using ZANG_Common;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        if (args.FirstOrDefault() == "--user")
+        {
+            ZANG_ConfigurationFactory.InitializeUnelevatedProcess(typeof(Program));
+            args = args[1..];
+        }
+        else
+        {
+            ZANG_ConfigurationFactory.InitializeElevatedProcess(typeof(Program));
+        }
+
+        switch (args.FirstOrDefault())
+        {
+            case "env":
+                bool loaded = ZANGEnv.Load(typeof(Program));
+                Console.WriteLine($"Load: {loaded}, ServiceName: {ExampleEnv.Current?.ServiceName}, PollSeconds: {ExampleEnv.Current?.PollSeconds}");
+                return loaded ? 0 : 1;
+            default:
+                Console.WriteLine("usage: example [--user] env");
+                return 2;
+        }
+    }
+}
+
+/// <summary>
+/// The example's per-process configuration, read from the section BaseEnv of its App.config.
+/// </summary>
+public class ExampleEnv : ZANGEnv
+{
+    public static ExampleEnv Current { get; private set; }
+
+    [ConfigurationProperty("ServiceName")]
+    public string ServiceName => (string)this["ServiceName"];
+
+    [ConfigurationProperty("PollSeconds", DefaultValue = 60)]
+    public int PollSeconds => (int)this["PollSeconds"];
+
+    protected override bool Configure()
+    {
+        Current = this;
+        return true;
+    }
+}
+
+public class ExampleEnvSection : ConfigurationSection
+{
+    [ConfigurationProperty("Env")]
+    public ExampleEnv Env => (ExampleEnv)this["Env"];
+}
