@@ -2,6 +2,8 @@
 // --user, then runs the one job that its next argument names, on the arguments after that.
 using System;
 using System.Configuration;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using ZANG_Common;
 
@@ -25,8 +27,19 @@ public static class Program
                 bool loaded = ZANGEnv.Load(typeof(Program));
                 Console.WriteLine($"Load: {loaded}, ServiceName: {ExampleEnv.Current?.ServiceName}, PollSeconds: {ExampleEnv.Current?.PollSeconds}");
                 return loaded ? 0 : 1;
+            case "upload":
+                var codes = ZA_Upload.SyncUploads(args[1], includeEvents: args.ElementAtOrDefault(2) == "events");
+                Console.WriteLine(string.Join(", ", codes.Select(code => $"{code.Key}: {code.Value}")));
+                // zup leaves its archives at %TMP%\<ARCHIVE_SUBPATH>zup*.zip.
+                string archives = Environment.ExpandEnvironmentVariables($@"%TMP%\{ZA_Upload.ARCHIVE_SUBPATH}zup");
+                foreach (string archive in Directory.GetFiles(Path.GetDirectoryName(archives)).Where(file => file.StartsWith(archives)))
+                {
+                    using var zip = ZipFile.OpenRead(archive);
+                    Console.WriteLine($"{archive}: {string.Join(", ", zip.Entries.Select(entry => entry.FullName))}");
+                }
+                return codes[ZA_Upload.RESULT_CODE_INDICES.ZUP];
             default:
-                Console.WriteLine("usage: example [--user] env");
+                Console.WriteLine("usage: example [--user] env | upload <reason> [events]");
                 return 2;
         }
     }
