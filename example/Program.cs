@@ -38,8 +38,18 @@ public static class Program
                     Console.WriteLine($"{archive}: {string.Join(", ", zip.Entries.Select(entry => entry.FullName))}");
                 }
                 return codes[ZA_Upload.RESULT_CODE_INDICES.ZUP];
+            case "dump":
+                Console.WriteLine(ErrorHandling.WriteDump(Guid.NewGuid()) ?? "no dump written");
+                return 0;
+            case "run":
+                bool ran = TrustedProcessExecutor.Execute(out int exitCode, args[1], args[2], string.Join(" ", args.Skip(3)), WeldeVelCertificates.WELDEVEL_COMMON_NAMES);
+                Console.WriteLine($"Executed: {ran}, exit code: {exitCode}");
+                return ran ? 0 : 1;
+            case "signed":
+                Console.WriteLine(WeldeVelCertificates.IsCPSigned(args[1]));
+                return 0;
             default:
-                Console.WriteLine("usage: example [--user] env | upload <reason> [events]");
+                Console.WriteLine("usage: example [--user] env | upload <reason> [events] | dump | run <folder> <file> [args] | signed <file>");
                 return 2;
         }
     }
