@@ -48,8 +48,12 @@ public static class Program
             case "signed":
                 Console.WriteLine(WeldeVelCertificates.IsCPSigned(args[1]));
                 return 0;
+            case "upgrade":
+                UpgradeUtils.UpgradeProductDataToCommonData(args[1]);
+                Console.WriteLine($"{CommonConfig.RootProperties.DataDirectory}: {string.Join(", ", Directory.GetFiles(CommonConfig.RootProperties.DataDirectory, "*", SearchOption.AllDirectories))}");
+                return 0;
             default:
-                Console.WriteLine("usage: example [--user] env | upload <reason> [events] | dump | run <folder> <file> [args] | signed <file>");
+                Console.WriteLine("usage: example [--user] env | upload <reason> [events] | dump | run <folder> <file> [args] | signed <file> | upgrade <productName>");
                 return 2;
         }
     }

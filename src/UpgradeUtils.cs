@@ -37,6 +37,7 @@ namespace ZANG_Common
             if (OSUtils.CopyDir(oldDataDir, new DirectoryInfo(RootProperties.DataDirectory), overrideIfExists: true, preserveCreationTime: false))
             {
                // delete the directory
+               OSUtils.SafeDelete(oldDataDir, recursive: true);
 
                DirectoryInfo upgradeRoot = new DirectoryInfo(RootProperties.DataDirectory).Parent.Parent.Parent;
                // Removes now-empty folders from the old data folder's parent up to, but not
