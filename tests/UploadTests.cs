@@ -43,6 +43,19 @@ namespace ZANG_Common.Tests
         }
 
         [Fact]
+        public void AFailedLogsPhase_StopsBeforeDumps()
+        {
+            // A folder where the logs archive should go makes zup fail.
+            Directory.CreateDirectory(Archive("FailLogs_NoBrand_noVersion_noEmail_NoGUID"));
+
+            var codes = ZA_Upload.SyncUploads("Fail");
+
+            Assert.NotEqual(0, codes[Codes.LOGS]);
+            Assert.Equal(codes[Codes.LOGS], codes[Codes.ZUP]);
+            Assert.Equal(int.MinValue, codes[Codes.DUMPS]);
+        }
+
+        [Fact]
         public void EleventhUploadWithOneReason_IsRefused()
         {
             for (int i = 0; i < 10; i++)
