@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Threading;
 using Xunit;
 
 namespace ZANG_Common.Tests
@@ -85,11 +84,7 @@ namespace ZANG_Common.Tests
 
             Assert.True(TrustedProcessExecutor.ExecuteAsUser(out _, Bin, "zup.exe", $"ArchiveFullFile={archive}", Names));
 
-            for (int wait = 0; wait < 100 && !File.Exists(archive); wait++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(File.Exists(archive));
+            Assert.True(TestSetup.AppearsWithin10s(archive));
         }
 
         [Fact]

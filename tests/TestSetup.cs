@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 using ZANG_Common;
 
@@ -21,6 +22,18 @@ namespace ZANG_Common.Tests
             Environment.SetEnvironmentVariable("TMP", Path.Combine(root, "tmp"));
             ZANG_ConfigurationFactory.InitializeTest(typeof(TestSetup));
             return root;
+        }
+
+        /// <summary>
+        /// For a helper started in the background: whether the file appears within 10 seconds.
+        /// </summary>
+        public static bool AppearsWithin10s(string path)
+        {
+            for (int wait = 0; wait < 100 && !File.Exists(path); wait++)
+            {
+                Thread.Sleep(100);
+            }
+            return File.Exists(path);
         }
     }
 }

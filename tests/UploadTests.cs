@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Threading;
 using Xunit;
 using Codes = ZANG_Common.ZA_Upload.RESULT_CODE_INDICES;
 
@@ -97,11 +96,7 @@ namespace ZANG_Common.Tests
             Assert.True(ZA_Upload.Upload("Async", false));
 
             string archive = Archive("AsyncDumps_NoBrand_noVersion_noEmail_NoGUID");
-            for (int wait = 0; wait < 100 && !File.Exists(archive); wait++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(File.Exists(archive));
+            Assert.True(TestSetup.AppearsWithin10s(archive));
         }
     }
 }
