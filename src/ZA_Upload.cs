@@ -37,12 +37,15 @@ namespace ZANG_Common
         private static DateTime _firstUpload = DateTime.Now;
 
         /// <summary>
-        /// Per-phase exit codes, filled in by ExecuteZup. They are static, so concurrent uploads
-        /// overwrite each other's values.
+        /// Per-phase exit codes, filled in by ExecuteZup. Each thread has its own, so concurrent
+        /// uploads don't overwrite each other's values.
         /// </summary>
-        private static int codeLogs = 0;
-        private static int codeDumps = 0;
-        private static int codeEvents = 0;
+        [ThreadStatic]
+        private static int codeLogs;
+        [ThreadStatic]
+        private static int codeDumps;
+        [ThreadStatic]
+        private static int codeEvents;
 
         public enum RESULT_CODE_INDICES
         {
@@ -64,7 +67,7 @@ namespace ZANG_Common
         public static bool Upload(string reason, string brand = "NoBrand", string version = "noVersion",
             string email = "noEmail", string guid = "NoGUID", bool includeEvents = false)
         {
-            string argsFileNameBase = string.Format($"{brand}_{version}_{email}_{guid}");
+            string argsFileNameBase = $"{brand}_{version}_{email}_{guid}";
             return AsyncUpload(reason, argsFileNameBase, includeEvents);
         }
 
@@ -72,7 +75,7 @@ namespace ZANG_Common
         string reason, string brand = "NoBrand", string version = "noVersion",
             string email = "noEmail", string guid = "NoGUID", bool includeEvents = false)
         {
-            string argsFileNameBase = string.Format($"{brand}_{version}_{email}_{guid}");
+            string argsFileNameBase = $"{brand}_{version}_{email}_{guid}";
                 
             // int.MinValue marks a phase that never ran, for example dumps after the logs upload
             // failed.
@@ -314,9 +317,9 @@ namespace ZANG_Common
             var regPaths = ProcessRegistryPaths(null);
 
             // The arguments are separated by spaces, which is why the name parts are sanitized and
-            // why a path containing spaces would split an argument.
+            // the path list, which may hold the temp path, is quoted.
             return string.Format(
-                "Paths={0} Files={1} MaxSize=100MB RegPaths={2} ArchiveFullFile={3} DelArchive=false Types=*.log;*.txt;*.zip;*.1;*.2",
+                "Paths=\"{0}\" Files={1} MaxSize=100MB RegPaths={2} ArchiveFullFile={3} DelArchive=false Types=*.log;*.txt;*.zip;*.1;*.2",
                     pathList,
                     @"%WinDir%\INF\setupapi.dev.log",
                     regPaths,
@@ -444,7 +447,7 @@ namespace ZANG_Common
 
         /// <summary>
         /// Picks the events subfolder with the newest last-access time, leaving out "graph".
-        /// Directory.GetDirectories throws if the events folder is missing.
+        /// A missing events folder counts as no events.
         /// </summary>
         private static string GetLastEventPath()
         {
@@ -455,7 +458,7 @@ namespace ZANG_Common
 
             var lockedSets = new Dictionary<string, DateTime>();
 
-            foreach (string dir in Directory.GetDirectories(mainEventsDir))
+            foreach (string dir in Directory.Exists(mainEventsDir) ? Directory.GetDirectories(mainEventsDir) : new string[0])
             {
                 Logger.DebugF?.Invoke("Testing: {0}", dir);
                 // Compared case-insensitively because Windows paths are case-insensitive.

@@ -42,6 +42,36 @@ namespace ZANG_Common.Tests
         }
 
         [Fact]
+        public void ABracedGuid_NamesTheArchives()
+        {
+            Assert.Equal(0, ZA_Upload.SyncUploads("Braced", guid: "{1}")[Codes.ZUP]);
+            Assert.True(File.Exists(Archive("BracedDumps_NoBrand_noVersion_noEmail_{1}")));
+
+            Assert.True(ZA_Upload.Upload("BracedAsync", guid: "{1}"));
+            Assert.True(TestSetup.AppearsWithin10s(Archive("BracedAsyncDumps_NoBrand_noVersion_noEmail_{1}")));
+        }
+
+        [Fact]
+        public void TheBackupLogFolder_IsPackedFromATempPathWithASpace()
+        {
+            string temp = Path.Combine(TestSetup.Root, "user temp");
+            Directory.CreateDirectory(Path.Combine(temp, "ZaarLogs"));
+            File.WriteAllText(Path.Combine(temp, "ZaarLogs", "setup.log"), "setup");
+            string tmpDir = Environment.GetEnvironmentVariable("TMPDIR");
+            Environment.SetEnvironmentVariable("TMPDIR", temp + "/");
+            try
+            {
+                Assert.Equal(0, ZA_Upload.SyncUploads("Spaced")[Codes.ZUP]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TMPDIR", tmpDir);
+            }
+
+            Assert.Contains("setup.log", Entries(Archive("SpacedLogs_NoBrand_noVersion_noEmail_NoGUID")));
+        }
+
+        [Fact]
         public void AFailedLogsPhase_StopsBeforeDumps()
         {
             // A folder where the logs archive should go makes zup fail.
