@@ -62,18 +62,18 @@ namespace ZANG_Common
                 return null;
             }
 
-            string exeName = null;
+            string dumpFileName = null;
             if (InstanceID != null)
             {
                 // The instance GUID in "N" format (32 hex digits, no dashes) keeps names from
                 // colliding when two dumps share a timepoint.
-                exeName = $"{asm.Name}_{CommonDotNET.ErrorHandling.GetTimepointString()}_{InstanceID.Value.ToString("N")}.dmp";
+                dumpFileName = $"{asm.Name}_{CommonDotNET.ErrorHandling.GetTimepointString()}_{InstanceID.Value.ToString("N")}.dmp";
             }
             else
             {
-                exeName = $"{asm.Name}_{CommonDotNET.ErrorHandling.GetTimepointString()}.dmp";
+                dumpFileName = $"{asm.Name}_{CommonDotNET.ErrorHandling.GetTimepointString()}.dmp";
             }
-            string dmpPath = Path.Combine(CommonDotNET.ErrorHandling.DUMP_PATH, exeName);
+            string dmpPath = Path.Combine(CommonDotNET.ErrorHandling.DUMP_PATH, dumpFileName);
 
             using (Process curProc = Process.GetCurrentProcess())
             {
