@@ -269,11 +269,11 @@ namespace ZANG_Common
         /// </summary>
         private static int Upload(string CommandLine, int Timeout_ms)
         {
-            string fqZup = RootProperties.ApplicationExcecutionPath;
+            string zupFolder = RootProperties.ApplicationExcecutionPath;
 
-            Logger.Info(string.Format(@"About to start ""{0}\{1}"" {2}", fqZup, UPLOAD_EXE, CommandLine));
+            Logger.Info(string.Format(@"About to start ""{0}\{1}"" {2}", zupFolder, UPLOAD_EXE, CommandLine));
 
-            int exitcode = ProcessExecutor.Execute(out string stdout, out string stderr, fqZup, UPLOAD_EXE, CommandLine, preferSigned: true, msTimeout: RootProperties.PE_ProcessingTimeout);
+            int exitcode = ProcessExecutor.Execute(out string stdout, out string stderr, zupFolder, UPLOAD_EXE, CommandLine, preferSigned: true, msTimeout: RootProperties.PE_ProcessingTimeout);
 
             if (!string.IsNullOrWhiteSpace(stderr))
             {
