@@ -409,7 +409,7 @@ namespace ZANG_Common
 
         private static string UPLOAD_FILE_NAME_BASE
         {
-            get { return $"{"NoBrand"}_{"noVersion"}_{"noEmail"}_{"NoGUID"}"; }
+            get { return "NoBrand_noVersion_noEmail_NoGUID"; }
         }
 
         private static Dictionary<string, int> ZuploadHistory
