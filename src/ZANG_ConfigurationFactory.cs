@@ -140,7 +140,7 @@ namespace ZANG_Common
         static private void SetCrashDumpLocation(bool 
             isElevated, Environment.SpecialFolder specialFolder = Environment.SpecialFolder.CommonApplicationData)
         {
-            string place = string.Format($@"WeldeVel\{(isElevated ? "System" : "User")}\Logs");
+            string place = $@"WeldeVel\{(isElevated ? "System" : "User")}\Logs";
             CommonDotNET.ErrorHandling.SetDumpPath(Path.Combine(Environment.GetFolderPath(specialFolder), place));
         }
     }
